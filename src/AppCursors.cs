@@ -75,7 +75,7 @@ internal static class AppCursors
     private static GraphicsPath BuildHandPath()
     {
         var path = new GraphicsPath(FillMode.Winding);
-        Span<PointF> points =
+        PointF[] points =
         [
             new PointF(19f, 4f),
             new PointF(23f, 4f),

@@ -11,21 +11,21 @@ public class Form1 : Form
     private const int DefaultFontSize = 60;
     private static readonly TimeSpan DefaultFallbackDuration = TimeSpan.FromMinutes(4);
 
-    private static readonly Color AppBackground = Color.FromArgb(5, 15, 27);
+    internal static readonly Color AppBackground = Color.FromArgb(5, 15, 27);
     private static readonly Color Surface = Color.FromArgb(246, 225, 183);
     private static readonly Color SurfaceMuted = Color.FromArgb(236, 211, 164);
     private static readonly Color Ink = Color.FromArgb(17, 15, 12);
     private static readonly Color TextPrimary = Color.FromArgb(244, 205, 128);
-    private static readonly Color TextMuted = Color.FromArgb(212, 180, 126);
+    internal static readonly Color TextMuted = Color.FromArgb(212, 180, 126);
     private static readonly Color ParchmentText = Color.FromArgb(28, 20, 12);
-    private static readonly Color DarkPanel = Color.FromArgb(16, 25, 34);
+    internal static readonly Color DarkPanel = Color.FromArgb(16, 25, 34);
     private static readonly Color DarkPanelAlt = Color.FromArgb(20, 30, 40);
-    private static readonly Color Gold = Color.FromArgb(190, 133, 49);
-    private static readonly Color GoldLight = Color.FromArgb(250, 212, 139);
+    internal static readonly Color Gold = Color.FromArgb(190, 133, 49);
+    internal static readonly Color GoldLight = Color.FromArgb(250, 212, 139);
     private static readonly Color GoldDark = Color.FromArgb(86, 54, 20);
-    private static readonly Color Primary = Color.FromArgb(150, 101, 34);
+    internal static readonly Color Primary = Color.FromArgb(150, 101, 34);
     private static readonly Color PrimaryHover = Color.FromArgb(179, 124, 44);
-    private static readonly Color Secondary = Color.FromArgb(19, 32, 45);
+    internal static readonly Color Secondary = Color.FromArgb(19, 32, 45);
     private static readonly Color SecondaryHover = Color.FromArgb(28, 45, 61);
     private static readonly Color Danger = Color.FromArgb(93, 25, 23);
     private static readonly Color DangerHover = Color.FromArgb(125, 35, 31);
@@ -545,7 +545,7 @@ public class Form1 : Form
         searchRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 34F));
 
         _sessionSearchTextBox.Dock = DockStyle.Fill;
-        _sessionSearchTextBox.PlaceholderText = "Search sessions...";
+        _toolTip.SetToolTip(_sessionSearchTextBox, "Search sessions...");
         _sessionSearchTextBox.TextChanged += (_, _) => RefreshSessionList();
         StyleTextBox(_sessionSearchTextBox);
         searchRow.Controls.Add(_sessionSearchTextBox, 0, 0);
@@ -2565,7 +2565,8 @@ public class Form1 : Form
             .Replace("_", string.Empty)
             .Trim([' ', '\t', '-', '"', '\'', ':', '(', ')'])
             .ToLowerInvariant()
-            .Split([' ', '\t', ',', '.', ';', ':', '!', '?', '/', '\\', '[', ']', '(', ')', '{', '}'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Split([' ', '\t', ',', '.', ';', ':', '!', '?', '/', '\\', '[', ']', '(', ')', '{', '}'], StringSplitOptions.RemoveEmptyEntries)
+            .Select(word => word.Trim())
             .Where(word => word.Length > 0)
             .ToArray();
     }

@@ -12,6 +12,13 @@ namespace WorshipMaker;
 /// </summary>
 public sealed class MciAudioPlayer : IDisposable
 {
+    // Subtract each stereo channel from the other to cancel centre-panned vocals,
+    // then boost the result and limit it to avoid clipping. Karaoke preview and export both use it.
+    // Worked example: a centre vocal of 1.0 in both channels gives 0.95 - 0.85 = 0.10 per
+    // channel, while a hard-left sound of 1.0 stays at 0.95 on the left; volume 1.80 then
+    // lifts these to 0.18 and 1.71, and the limiter keeps peaks at 0.95.
+    internal const string ReduceLeadVocalsFilter = "aformat=channel_layouts=stereo,pan=stereo|FL=0.95*FL-0.85*FR|FR=0.95*FR-0.85*FL,volume=1.80,alimiter=limit=0.95";
+
     /// <summary>
     /// The GUID keeps aliases unique so several players can exist at once without MCI commands
     /// reaching the wrong device.
@@ -66,7 +73,7 @@ public sealed class MciAudioPlayer : IDisposable
         }
 
         double milliseconds = position.TotalMilliseconds;
-        if (!double.IsFinite(milliseconds))
+        if (double.IsNaN(milliseconds) || double.IsInfinity(milliseconds))
         {
             milliseconds = 0;
         }
@@ -176,13 +183,8 @@ public sealed class MciAudioPlayer : IDisposable
         start.ArgumentList.Add("-vn");
         if (reduceLeadVocals)
         {
-            // Subtract each stereo channel from the other to cancel centre-panned vocals,
-            // then boost the result and limit it to avoid clipping.
             start.ArgumentList.Add("-af");
-            // Worked example: a centre vocal of 1.0 in both channels gives 0.95 - 0.85 = 0.10 per
-            // channel, while a hard-left sound of 1.0 stays at 0.95 on the left; volume 1.80 then
-            // lifts these to 0.18 and 1.71, and the limiter keeps peaks at 0.95.
-            start.ArgumentList.Add("aformat=channel_layouts=stereo,pan=stereo|FL=0.95*FL-0.85*FR|FR=0.95*FR-0.85*FL,volume=1.80,alimiter=limit=0.95");
+            start.ArgumentList.Add(ReduceLeadVocalsFilter);
         }
         // 16-bit, 44.1 kHz stereo PCM is a WAV layout MCI can open and seek.
         start.ArgumentList.Add("-acodec");
@@ -218,7 +220,13 @@ public sealed class MciAudioPlayer : IDisposable
         return wavPath;
     }
 
-    private static string? FindBundledFfmpeg()
+    internal static string? FindBundledFfmpeg() => FindBundledPath(Path.Combine("tools", "ffmpeg", "bin", "ffmpeg.exe"), File.Exists);
+
+    /// <summary>
+    /// Finds a path below a tools folder beside the exe, the working folder or any of their
+    /// parents.
+    /// </summary>
+    internal static string? FindBundledPath(string relativePath, Func<string, bool> exists)
     {
         string[] roots = [AppContext.BaseDirectory, Environment.CurrentDirectory];
         foreach (string root in roots)
@@ -227,8 +235,8 @@ public sealed class MciAudioPlayer : IDisposable
             // directory is found.
             for (DirectoryInfo? directory = new(root); directory != null; directory = directory.Parent)
             {
-                string candidate = Path.Combine(directory.FullName, "tools", "ffmpeg", "bin", "ffmpeg.exe");
-                if (File.Exists(candidate))
+                string candidate = Path.Combine(directory.FullName, relativePath);
+                if (exists(candidate))
                 {
                     return candidate;
                 }
