@@ -158,7 +158,7 @@ public static class LocalAiService
                 var window = recognized.Skip(position + 1).Take(3);
                 if (lineWords.Length > 1 && !window.Contains(lineWords[1])) continue;
                 starts[index] = words[position].Start;
-                cursor = position + Math.Min(lineWords.Length, 1 + window.Count());
+                cursor = position + 1;
                 break;
             }
         }

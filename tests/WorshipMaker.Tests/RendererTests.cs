@@ -105,10 +105,4 @@ public sealed class RendererTests : IsolatedTest
         Assert.Equal(5, LyricVideoRenderer.GetLineIndexAt(starts, TimeSpan.FromSeconds(70)));
         Assert.Equal(new[] { 0.0, 20, 40 }, LyricVideoRenderer.SpreadUntimedLines(new TimeSpan?[3], TimeSpan.FromSeconds(60)).Select(start => start.TotalSeconds));
     }
-
-    /// <summary>Reports at once on the rendering thread, unlike Progress&lt;T&gt;.</summary>
-    private sealed class SynchronousProgress(Action<RenderProgress> report) : IProgress<RenderProgress>
-    {
-        public void Report(RenderProgress value) => report(value);
-    }
 }

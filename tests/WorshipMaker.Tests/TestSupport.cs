@@ -119,3 +119,9 @@ public abstract class IsolatedTest : IDisposable
         }
     }
 }
+
+/// <summary>Reports at once on the working thread, unlike Progress&lt;T&gt;.</summary>
+public sealed class SynchronousProgress(Action<RenderProgress> report) : IProgress<RenderProgress>
+{
+    public void Report(RenderProgress value) => report(value);
+}
