@@ -78,7 +78,10 @@ public sealed class LicenseTests : IsolatedTest
     public void The_main_window_starts_the_trial_when_first_shown_and_shows_the_refusal()
     {
         using var server = StartLicenseServer();
-        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        // Mono posts every WindowsFormsSynchronizationContext continuation to the thread that first
+        // made one, which in a test run may be an earlier test's; here the continuations run free.
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        SynchronizationContext.SetSynchronizationContext(null);
         try
         {
             using var form = new Form1();
