@@ -975,6 +975,22 @@ public class Form1 : Form
     }
 
     /// <summary>
+    /// The flat, gold-edged button of the dialogs that this window opens.
+    /// </summary>
+    internal static void AddDialogButton(Control parent, Button button, string text, Color backColor, EventHandler click)
+    {
+        button.Text = text;
+        button.AutoSize = true;
+        button.FlatStyle = FlatStyle.Flat;
+        button.FlatAppearance.BorderColor = Gold;
+        button.BackColor = backColor;
+        button.ForeColor = Color.White;
+        button.Font = new Font("Georgia", 9.6F, FontStyle.Bold);
+        button.Click += click;
+        parent.Controls.Add(button);
+    }
+
+    /// <summary>
     /// Vertically centres word-wrapped text in the bounds by measuring its wrapped height. If the
     /// text is taller than the bounds, the rectangle is clipped to the bounds.
     /// </summary>

@@ -53,10 +53,10 @@ public sealed class LicenseActivationForm : Form
 
         var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, FlowDirection = FlowDirection.RightToLeft, WrapContents = false };
         layout.Controls.Add(buttons);
-        AddButton(buttons, _cancelButton, "Cancel", Form1.Secondary, (_, _) => DialogResult = DialogResult.Cancel);
-        AddButton(buttons, _checkPurchaseButton, "I Have Purchased", Form1.Secondary, async (_, _) => await RunAsync(LicenseService.RefreshPaidSubscriptionAsync));
-        AddButton(buttons, _purchaseButton, "Purchase", Form1.Primary, (_, _) => OpenPurchasePage());
-        AddButton(buttons, _startTrialButton, "Start Trial", Form1.Primary, async (_, _) => await RunAsync(LicenseService.StartOrRefreshTrialAsync));
+        Form1.AddDialogButton(buttons, _cancelButton, "Cancel", Form1.Secondary, (_, _) => DialogResult = DialogResult.Cancel);
+        Form1.AddDialogButton(buttons, _checkPurchaseButton, "I Have Purchased", Form1.Secondary, async (_, _) => await RunAsync(LicenseService.RefreshPaidSubscriptionAsync));
+        Form1.AddDialogButton(buttons, _purchaseButton, "Purchase", Form1.Primary, (_, _) => OpenPurchasePage());
+        Form1.AddDialogButton(buttons, _startTrialButton, "Start Trial", Form1.Primary, async (_, _) => await RunAsync(LicenseService.StartOrRefreshTrialAsync));
         _startTrialButton.Visible = !trialExpired;
         CancelButton = _cancelButton;
     }
@@ -68,20 +68,6 @@ public sealed class LicenseActivationForm : Form
         {
             OpenPurchasePage();
         }
-    }
-
-    private static void AddButton(Control parent, Button button, string text, Color backColor, EventHandler click)
-    {
-        button.Text = text;
-        button.AutoSize = true;
-        button.Height = 34;
-        button.FlatStyle = FlatStyle.Flat;
-        button.FlatAppearance.BorderColor = Form1.Gold;
-        button.BackColor = backColor;
-        button.ForeColor = Color.White;
-        button.Font = new Font("Georgia", 9.6F, FontStyle.Bold);
-        button.Click += click;
-        parent.Controls.Add(button);
     }
 
     private void OpenPurchasePage()

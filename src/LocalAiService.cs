@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.RegularExpressions;
 using Whisper.net;
 
@@ -91,23 +90,12 @@ public static class LocalAiService
 
     private static async Task ConvertToWhisperWavAsync(string ffmpeg, string audioPath, string wavPath, CancellationToken cancellationToken)
     {
-        var start = new ProcessStartInfo { FileName = ffmpeg, UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true };
-        foreach (var argument in new[] { "-y", "-hide_banner", "-i", audioPath, "-vn", "-map_metadata", "-1", "-fflags", "+bitexact", "-ac", "1", "-ar", "16000", "-c:a", "pcm_s16le", wavPath })
+        var (exitCode, errors) = await LyricVideoRenderer.RunFfmpegAsync(ffmpeg,
+            ["-y", "-hide_banner", "-i", audioPath, "-vn", "-map_metadata", "-1", "-fflags", "+bitexact", "-ac", "1", "-ar", "16000", "-c:a", "pcm_s16le", wavPath],
+            cancellationToken);
+        if (exitCode != 0)
         {
-            start.ArgumentList.Add(argument);
-        }
-
-        using var process = Process.Start(start)!;
-        var errors = process.StandardError.ReadToEndAsync();
-        using (cancellationToken.Register(() => { try { process.Kill(); } catch (InvalidOperationException) { } }))
-        {
-            await Task.Run(process.WaitForExit, CancellationToken.None);
-        }
-
-        cancellationToken.ThrowIfCancellationRequested();
-        if (process.ExitCode != 0)
-        {
-            throw new InvalidOperationException("Could not prepare the audio for Whisper.\r\n\r\n" + await errors);
+            throw new InvalidOperationException("Could not prepare the audio for Whisper.\r\n\r\n" + errors);
         }
     }
 

@@ -19,15 +19,8 @@ public static class LyricVideoRenderer
         var ffmpeg = MciAudioPlayer.FindBundledFfmpeg();
         if (ffmpeg is null) return null;
 
-        var start = CreateStartInfo(ffmpeg, ["-hide_banner", "-i", audioPath]);
         // FFmpeg prints the input's duration and then exits, since no output is named.
-        var errors = await Task.Run(() =>
-        {
-            using var process = Process.Start(start)!;
-            var text = process.StandardError.ReadToEnd();
-            process.WaitForExit();
-            return text;
-        }, cancellationToken);
+        var (_, errors) = await RunFfmpegAsync(ffmpeg, ["-hide_banner", "-i", audioPath], cancellationToken);
         var match = Regex.Match(errors, @"Duration:\s*(\d+):(\d+):(\d+(?:\.\d+)?)");
         if (!match.Success) return null;
         return TimeSpan.FromHours(int.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture))
@@ -317,7 +310,23 @@ public static class LyricVideoRenderer
         graphics.FillPath(Brushes.White, path);
     }
 
-    private static void StopAndDelete(Process process, string outputPath)
+    /// <summary>
+    /// Runs FFmpeg to its end and gives its exit code and error text; cancelling stops it.
+    /// </summary>
+    internal static async Task<(int ExitCode, string Errors)> RunFfmpegAsync(string ffmpeg, string[] arguments, CancellationToken cancellationToken)
+    {
+        using var process = Process.Start(CreateStartInfo(ffmpeg, arguments))!;
+        var errors = process.StandardError.ReadToEndAsync();
+        using (cancellationToken.Register(() => StopAndDelete(process, null)))
+        {
+            await Task.Run(process.WaitForExit, CancellationToken.None);
+        }
+
+        cancellationToken.ThrowIfCancellationRequested();
+        return (process.ExitCode, await errors);
+    }
+
+    private static void StopAndDelete(Process process, string? outputPath)
     {
         try
         {
@@ -331,7 +340,7 @@ public static class LyricVideoRenderer
 
         try
         {
-            File.Delete(outputPath);
+            if (outputPath is not null) File.Delete(outputPath);
         }
         catch (IOException)
         {

@@ -18,7 +18,6 @@ public sealed class PreviewForm : Form
     private readonly TrackBar _positionBar = new();
     private readonly Label _positionLabel = new();
     private readonly ListBox _linesListBox = new();
-    private readonly Button _setStartButton = new();
     private TimeSpan[] _lineStarts;
     private Bitmap? _frame;
 
@@ -72,9 +71,9 @@ public sealed class PreviewForm : Form
         var controls = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, WrapContents = true, BackColor = Form1.DarkPanel };
         layout.Controls.Add(controls, 0, 1);
         layout.SetColumnSpan(controls, 2);
-        AddButton(controls, "Play", (_, _) => { _player.Play(); _timer.Start(); });
-        AddButton(controls, "Pause", (_, _) => { _player.Pause(); ShowPosition(); });
-        AddButton(controls, "Stop", (_, _) => { _player.Stop(); _timer.Stop(); ShowPosition(); });
+        Form1.AddDialogButton(controls, new Button(), "Play", Form1.Secondary, (_, _) => { _player.Play(); _timer.Start(); });
+        Form1.AddDialogButton(controls, new Button(), "Pause", Form1.Secondary, (_, _) => { _player.Pause(); ShowPosition(); });
+        Form1.AddDialogButton(controls, new Button(), "Stop", Form1.Secondary, (_, _) => { _player.Stop(); _timer.Stop(); ShowPosition(); });
         _positionBar.Width = 420;
         _positionBar.Maximum = Math.Max(1, (int)_duration.TotalSeconds * 10);
         _positionBar.TickStyle = TickStyle.None;
@@ -83,22 +82,7 @@ public sealed class PreviewForm : Form
         _positionLabel.AutoSize = true;
         _positionLabel.Margin = new Padding(8, 10, 8, 0);
         controls.Controls.Add(_positionLabel);
-        _setStartButton.Text = "Set Line Start";
-        AddButton(controls, _setStartButton, (_, _) => SetSelectedLineStart());
-    }
-
-    private static void AddButton(Control parent, string text, EventHandler click) => AddButton(parent, new Button { Text = text }, click);
-
-    private static void AddButton(Control parent, Button button, EventHandler click)
-    {
-        button.AutoSize = true;
-        button.FlatStyle = FlatStyle.Flat;
-        button.FlatAppearance.BorderColor = Form1.Gold;
-        button.BackColor = Form1.Secondary;
-        button.ForeColor = Color.White;
-        button.Font = new Font("Georgia", 9.6F, FontStyle.Bold);
-        button.Click += click;
-        parent.Controls.Add(button);
+        Form1.AddDialogButton(controls, new Button(), "Set Line Start", Form1.Secondary, (_, _) => SetSelectedLineStart());
     }
 
     private TimeSpan VideoTime => _player.Position + TimeSpan.FromSeconds(_request.LeadingDelaySeconds);
