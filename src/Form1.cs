@@ -1407,6 +1407,11 @@ public class Form1 : Form
             return;
         }
 
+        if (!await EnsureAiLyricsReadyAsync("render"))
+        {
+            return;
+        }
+
         if (!ValidateInputs(out var request))
         {
             return;
@@ -1457,6 +1462,11 @@ public class Form1 : Form
         }
 
         if (!EnsureAiContentReadyForAction("preview"))
+        {
+            return;
+        }
+
+        if (!await EnsureAiLyricsReadyAsync("preview"))
         {
             return;
         }
