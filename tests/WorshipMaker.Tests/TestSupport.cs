@@ -22,6 +22,10 @@ public abstract class IsolatedTest : IDisposable
         Directory.CreateDirectory(Folder);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Folder, "data"));
         LicenseService.ServiceBaseUrl = $"http://127.0.0.1:{FreePort()}/";
+        // Mono posts every WindowsFormsSynchronizationContext continuation to the thread that first
+        // made one, which may be an earlier test's; in the tests the continuations run free.
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        SynchronizationContext.SetSynchronizationContext(null);
     }
 
     protected string Folder { get; }
