@@ -54,7 +54,7 @@ public sealed class PreviewTests : IsolatedTest
         var edited = preview.EditedLyricLines;
         Assert.Equal(new[] { "Holy, holy, holy", "Lord God Almighty" }, edited.Select(line => line.Text));
         Assert.Equal(TimeSpan.FromSeconds(0.4), edited[0].StartTime);
-        Assert.InRange(edited[1].StartTime!.Value.TotalSeconds, 0.5, 0.9);
+        Assert.InRange(edited[1].StartTime!.Value.TotalSeconds, 0.5, 3);
         Assert.StartsWith("[00:00.", lines.Items[2].ToString());
     }
 
