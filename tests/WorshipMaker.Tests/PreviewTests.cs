@@ -55,7 +55,7 @@ public sealed class PreviewTests : IsolatedTest
         Assert.Equal(new[] { "Holy, holy, holy", "Lord God Almighty" }, edited.Select(line => line.Text));
         Assert.Equal(TimeSpan.FromSeconds(0.4), edited[0].StartTime);
         Assert.InRange(edited[1].StartTime!.Value.TotalSeconds, 0.5, 3);
-        Assert.StartsWith("[00:00.", lines.Items[2].ToString());
+        Assert.StartsWith(edited[1].ToSourceText(), lines.Items[2].ToString());
     }
 
     [Theory]
