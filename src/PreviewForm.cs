@@ -6,6 +6,7 @@ namespace WorshipMaker;
 /// </summary>
 public sealed class PreviewForm : Form
 {
+    // The request's lyric lines are the array that timing edits change in place.
     private readonly RenderRequest _request;
     private readonly TimeSpan _duration;
     private readonly TimedLyricLine[] _lines;
@@ -23,9 +24,9 @@ public sealed class PreviewForm : Form
 
     public PreviewForm(RenderRequest request, TimeSpan duration, TimedLyricLine[] editableLines)
     {
-        _request = request;
-        _duration = duration;
         _lines = request.LyricLines.ToArray();
+        _request = request with { LyricLines = _lines };
+        _duration = duration;
         _firstEditableLine = Math.Max(0, _lines.Length - editableLines.Length);
         _lineStarts = LyricVideoRenderer.GetLineStarts(request, duration);
         _background = request.BackgroundImagePath is null ? null : Image.FromFile(request.BackgroundImagePath);
@@ -110,7 +111,7 @@ public sealed class PreviewForm : Form
 
         using (var frameGraphics = Graphics.FromImage(_frame))
         {
-            LyricVideoRenderer.DrawFrame(frameGraphics, width, height, _request with { LyricLines = _lines }, _background, _lineStarts, VideoTime);
+            LyricVideoRenderer.DrawFrame(frameGraphics, width, height, _request, _background, _lineStarts, VideoTime);
         }
 
         graphics.DrawImage(_frame, (_framePanel.Width - width) / 2, (_framePanel.Height - height) / 2);
@@ -144,7 +145,7 @@ public sealed class PreviewForm : Form
         }
 
         _lines[index] = _lines[index] with { StartTime = position };
-        _lineStarts = LyricVideoRenderer.GetLineStarts(_request with { LyricLines = _lines }, _duration);
+        _lineStarts = LyricVideoRenderer.GetLineStarts(_request, _duration);
         HasTimingEdits = true;
         RefreshLineList();
         ShowPosition();
