@@ -1286,8 +1286,9 @@ public class Form1 : Form
         }
         finally
         {
-            // The source is disposed and nulled here. NewSong and SaveCurrentSong treat a non-null
-            // source as "work in progress", so clearing it is what unblocks them.
+            // The source is disposed and nulled here. NewSong, SaveCurrentSong and
+            // LoadSelectedSession treat a non-null source as "work in progress", so clearing it is
+            // what unblocks them.
             _aiCancellation?.Dispose();
             _aiCancellation = null;
             SetAiState(isRunning: false);
@@ -2678,6 +2679,12 @@ public class Form1 : Form
 
     private void LoadSelectedSession()
     {
+        if (_renderCancellation is not null || _aiCancellation is not null)
+        {
+            MessageBox.Show(this, "Cancel the current render or AI task before loading a session.", "Work in progress", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            return;
+        }
+
         if (_sessionsListBox.SelectedItem is not RenderSession session)
         {
             return;

@@ -1,3 +1,4 @@
+using System.Reflection;
 using WorshipMaker;
 
 namespace WorshipMaker.Tests;
@@ -53,6 +54,33 @@ public sealed class MainWindowTests : IsolatedTest
         Assert.True(Find<CheckBox>(form, box => box.Text == "Clouds").Checked);
         Assert.True(Find<CheckBox>(form, box => box.Text.StartsWith("Karaoke")).Checked);
         Assert.True(Button(form, "Preview").Enabled);
+    }
+
+    [Fact]
+    public void A_saved_session_does_not_load_over_the_fields_while_an_AI_task_runs()
+    {
+        using var form = OpenMainWindow();
+        Labelled<TextBox>(form, "Song title").Text = "Holy Ground";
+        Button(form, "Save Song").PerformClick();
+        Labelled<TextBox>(form, "Song title").Text = "Running song";
+        // Generate AI Content needs a licence, so the running task is its cancellation source alone.
+        typeof(Form1).GetField("_aiCancellation", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(form, new CancellationTokenSource());
+        var warnings = new List<string>();
+        using var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (_, _) =>
+        {
+            foreach (var box in Application.OpenForms.Cast<Form>().Where(open => open != form).ToList())
+            {
+                warnings.Add(box.Text);
+                box.Close();
+            }
+        };
+        timer.Start();
+        Sessions(form).SelectedIndex = 0;
+        Button(form, "Load Selected").PerformClick();
+
+        Assert.Equal(["Work in progress"], warnings);
+        Assert.Equal("Running song", Labelled<TextBox>(form, "Song title").Text);
     }
 
     [Fact]
