@@ -110,6 +110,7 @@ public sealed class LicenseTests : IsolatedTest
     public void The_main_window_starts_the_trial_when_first_shown_and_shows_the_refusal()
     {
         using var server = StartLicenseServer();
+        SynchronizationContext.SetSynchronizationContext(new PumpedContext());
         using var form = new Form1();
         form.Show();
         var status = Find<Label>(form, label => label.Text.StartsWith("Ready."));

@@ -11,6 +11,7 @@ public sealed class MainWindowTests : IsolatedTest
 
     private static Form1 OpenMainWindow()
     {
+        SynchronizationContext.SetSynchronizationContext(new PumpedContext());
         var form = new Form1();
         form.Show();
         return form;

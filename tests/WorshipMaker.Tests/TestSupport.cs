@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -118,9 +119,26 @@ public abstract class IsolatedTest : IDisposable
         var end = DateTime.UtcNow.AddSeconds(seconds);
         while (!until() && DateTime.UtcNow < end)
         {
+            (SynchronizationContext.Current as PumpedContext)?.RunPosted();
             Application.DoEvents();
             Thread.Sleep(20);
         }
+    }
+}
+
+/// <summary>
+/// The UI thread's part for a window under test: continuations that the window's awaits post wait
+/// until Pump runs them on the test thread, and those left when the test ends are dropped with it.
+/// </summary>
+public sealed class PumpedContext : SynchronizationContext
+{
+    private readonly ConcurrentQueue<(SendOrPostCallback Callback, object? State)> _posted = new();
+
+    public override void Post(SendOrPostCallback d, object? state) => _posted.Enqueue((d, state));
+
+    public void RunPosted()
+    {
+        while (_posted.TryDequeue(out var posted)) posted.Callback(posted.State);
     }
 }
 
