@@ -396,13 +396,13 @@ public class Form1 : Form
             for (var i = 0; i < 48; i++)
             {
                 var angle = i * Math.PI * 2 / 48;
-                var inner1 = radius * 0.74F;
-                var outer1 = i % 2 == 0 ? radius : radius * 0.9F;
+                var innerRadius = radius * 0.74F;
+                var outerRadius = i % 2 == 0 ? radius : radius * 0.9F;
                 e.Graphics.DrawLine(inner,
-                    center.X + (float)Math.Cos(angle) * inner1,
-                    center.Y + (float)Math.Sin(angle) * inner1,
-                    center.X + (float)Math.Cos(angle) * outer1,
-                    center.Y + (float)Math.Sin(angle) * outer1);
+                    center.X + (float)Math.Cos(angle) * innerRadius,
+                    center.Y + (float)Math.Sin(angle) * innerRadius,
+                    center.X + (float)Math.Cos(angle) * outerRadius,
+                    center.Y + (float)Math.Sin(angle) * outerRadius);
             }
 
             e.Graphics.FillEllipse(brush, rect);
