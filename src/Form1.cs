@@ -2027,7 +2027,7 @@ public class Form1 : Form
                     TextFormatFlags.VerticalCenter | TextFormatFlags.Right);
             }
 
-            using var pen = new Pen(Color.FromArgb(DefaultFontSize, 90, 59, 29));
+            using var pen = new Pen(Color.FromArgb(60, 90, 59, 29));
             e.Graphics.DrawLine(pen, rect.Left + 8, rect.Bottom - 1, rect.Right - 8, rect.Bottom - 1);
         }
     }
