@@ -1628,8 +1628,7 @@ public class Form1 : Form
         // exactly.
         var framesPerSecond = _frameRateComboBox.SelectedItem?.ToString() == "30 fps" ? 30 : 24;
         var clipDuration = GetSelectedClipDuration();
-        var fallbackDuration = DefaultFallbackDuration;
-        if (fallbackDuration.TotalSeconds < 10)
+        if (DefaultFallbackDuration.TotalSeconds < 10)
         {
             MessageBox.Show(this, "Use a song length of at least 10 seconds.", "Song length", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return false;
@@ -1654,7 +1653,7 @@ public class Form1 : Form
             _cloudsOverlayCheckBox.Checked,
             _sparklesOverlayCheckBox.Checked,
             _karaokeAudioCheckBox.Checked,
-            fallbackDuration,
+            DefaultFallbackDuration,
             clipDuration);
         return true;
     }
@@ -2862,7 +2861,6 @@ public class Form1 : Form
     {
         var dimensions = GetSelectedVideoDimensions();
         var framesPerSecond = _frameRateComboBox.SelectedItem?.ToString() == "30 fps" ? 30 : 24;
-        var fallbackDuration = DefaultFallbackDuration;
         var backgroundImagePath = string.IsNullOrWhiteSpace(_backgroundImagePathTextBox.Text)
             ? null
             : _backgroundImagePathTextBox.Text;
@@ -2883,7 +2881,7 @@ public class Form1 : Form
             backgroundImagePath,
             _cloudsOverlayCheckBox.Checked,
             _sparklesOverlayCheckBox.Checked,
-            fallbackDuration,
+            DefaultFallbackDuration,
             _karaokeAudioCheckBox.Checked,
             _youtubeDescriptionTextBox.Text,
             _youtubeTagsTextBox.Text,
