@@ -486,21 +486,12 @@ public class Form1 : Form
             TextAlign = ContentAlignment.MiddleCenter,
             Margin = new Padding(0)
         }, 0, 0);
-        var headerLabel = new Label
-        {
-            Text = "SESSIONS",
-            Dock = DockStyle.Fill,
-            Font = new Font("Georgia", 10F, FontStyle.Bold),
-            ForeColor = TextPrimary,
-            TextAlign = ContentAlignment.MiddleCenter,
-            Padding = new Padding(0, 1, 0, 0)
-        };
-        _sessionsHeaderLabel.Text = headerLabel.Text;
-        _sessionsHeaderLabel.Dock = headerLabel.Dock;
-        _sessionsHeaderLabel.Font = headerLabel.Font;
-        _sessionsHeaderLabel.ForeColor = headerLabel.ForeColor;
-        _sessionsHeaderLabel.TextAlign = headerLabel.TextAlign;
-        _sessionsHeaderLabel.Padding = headerLabel.Padding;
+        _sessionsHeaderLabel.Text = "SESSIONS";
+        _sessionsHeaderLabel.Dock = DockStyle.Fill;
+        _sessionsHeaderLabel.Font = new Font("Georgia", 10F, FontStyle.Bold);
+        _sessionsHeaderLabel.ForeColor = TextPrimary;
+        _sessionsHeaderLabel.TextAlign = ContentAlignment.MiddleCenter;
+        _sessionsHeaderLabel.Padding = new Padding(0, 1, 0, 0);
         _sessionsHeader.Controls.Add(_sessionsHeaderLabel, 1, 0);
 
         _toggleSessionsButton.Text = _sessionsCollapsed ? ">" : "<";
